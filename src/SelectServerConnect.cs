@@ -864,7 +864,7 @@ namespace Bentley.Structural.SelectClient
                 {
                     ProductLicense license = GetProductLicense(productID);
 
-                    SelectLicenseType licenseType = license.GetLicenseType();
+                    SelectLicenseType licenseType = (SelectLicenseType)license.GetLicenseType();
 
                     if (Logging)
                     {
