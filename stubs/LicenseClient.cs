@@ -194,14 +194,12 @@ namespace Bentley.SelectServer.Client
 
         public static int StartServerProject(ref Guid usageID, Guid projectID)
         {
-            usageID = Guid.NewGuid();
-            return 0;
+            return StartDesktopProject(ref usageID, projectID);
         }
 
         public static int EndServerProject(ref Guid usageID)
         {
-            usageID = Guid.NewGuid();
-            return 0;
+            return EndDesktopProject(ref usageID);
         }
     }
 }
