@@ -129,7 +129,7 @@ namespace Bentley.Structural.SelectClient
             m_featuresInvoked.Remove(featureGUID);
         }
 
-        internal List<Guid> FeaturesBeingTracked()
+        internal List<Guid> FeaturesInvoked()
         {
             // A copy of the keys, so the caller may end features while iterating. It lists marked
             // features too, not only tracked ones.
@@ -204,10 +204,10 @@ namespace Bentley.Structural.SelectClient
                     // be marked or started afresh under this usage. The user-data object is shared
                     // with the old licence. Add throws if this licence already holds the feature
                     // GUID.
-                    Feature iFeature = new Feature(m_usageGuid, feature.FeatureGuid, feature.FeatureUserData, feature.InstanceID);
-                    iFeature.HasBeenMarked = false;
-                    iFeature.IsBeingTracked = false;
-                    m_featuresInvoked.Add(feature.FeatureGuid, iFeature);
+                    Feature rolledOverFeature = new Feature(m_usageGuid, feature.FeatureGuid, feature.FeatureUserData, feature.InstanceID);
+                    rolledOverFeature.HasBeenMarked = false;
+                    rolledOverFeature.IsBeingTracked = false;
+                    m_featuresInvoked.Add(feature.FeatureGuid, rolledOverFeature);
                 }
             }
 

@@ -1363,12 +1363,12 @@ namespace Bentley.Structural.SelectClient
                 {
                     if (Logging)
                     {
-                        var bad = license.FeaturesBeingTracked();
+                        var openFeatures = license.FeaturesInvoked();
 
-                        if (bad.Count > 0)
+                        if (openFeatures.Count > 0)
                         {
                             Log(1, string.Format("Open features for Product ID {0}", license.ProductID));
-                            foreach (Guid feature in bad)
+                            foreach (Guid feature in openFeatures)
                             {
                                 Log(2, feature.ToString());
                             }
