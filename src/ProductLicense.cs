@@ -115,11 +115,9 @@ namespace Bentley.Structural.SelectClient
         internal void EndFeature(Guid featureGUID)
         {
             Feature feature = GetFeature(featureGUID);
-            bool trackingThisFeature = feature != null;
-            if (!trackingThisFeature || !feature.IsBeingTracked)
+            if (feature == null || !feature.IsBeingTracked)
             {
-                string msg = string.Format("Feature {0} is not being duration tracked - cannot end tracking", featureGUID);
-                throw new Exception(msg);
+                throw new Exception(string.Format("Feature {0} is not being duration tracked - cannot end tracking", featureGUID));
             }
 
             int errorCode = feature.End();
@@ -140,14 +138,12 @@ namespace Bentley.Structural.SelectClient
             bool uniquePerProjectSession = false)
         {
             Feature feature = GetFeature(featureGUID);
-            bool trackingThisFeature = feature != null;
             int errorCode = -1;
-            if (trackingThisFeature)
+            if (feature != null)
             {
                 if(feature.IsBeingTracked)
                 {
-                    string msg = string.Format("Feature {0} is being duration tracked - cannot also mark the feature", featureGUID);
-                    throw new Exception(msg);
+                    throw new Exception(string.Format("Feature {0} is being duration tracked - cannot also mark the feature", featureGUID));
                 }
                 // Marked features stay in the dictionary. With uniquePerProjectSession, a repeat
                 // within the same project session is skipped; otherwise every call sends another

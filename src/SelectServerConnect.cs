@@ -1056,11 +1056,9 @@ namespace Bentley.Structural.SelectClient
         /// </summary>
         public static void KillProcessLater(int millisecondDelay)
         {
-            var kill = new TimerCallback(KillProcess);
-            
             // Ignore the return value - this client is declaring the tool to be dead to SELECTserver (after some timeout that will allow
             // feature attempt markings to be tallied), killing the process ensures no future marks are done, like after a StopLicense( ).
-            s_killProcessTimer = new Timer(kill, null, millisecondDelay, Timeout.Infinite);
+            s_killProcessTimer = new Timer(KillProcess, null, millisecondDelay, Timeout.Infinite);
         }
 
         private static void KillProcess(object state)
